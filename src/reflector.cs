@@ -203,7 +203,7 @@ Usage:
         // this gives folders A and B and a file named C.cs.
         for (int i = 0; i < classparts.Length - 1; i++)
         {
-            fullname = fullname + '\\' + classparts[i];
+            fullname = fullname + Path.DirectorySeparatorChar + classparts[i];
 
 			if (! Directory.Exists(fullname))
 			{
@@ -211,9 +211,9 @@ Usage:
 			}
         }
 
-		// Nested types have no '.' in FullName, so "A.Outer+Inner" becomes A\Outer.Inner.cs.
+		// Nested types have no '.' in FullName, so "A.Outer+Inner" becomes Outer.Inner.cs in folder A.
 		// Generic names keep their backtick arity, as in List`1.cs.
-		fullname = fullname + "\\" + ToLegalFileName(classparts[classparts.Length-1]) + ".cs";
+		fullname = fullname + Path.DirectorySeparatorChar + ToLegalFileName(classparts[classparts.Length-1]) + ".cs";
 
         // CreateText overwrites any existing file, so if two types map to the same path, the last
         // one written wins.

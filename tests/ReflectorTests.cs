@@ -1,5 +1,7 @@
 using System;
+using System.CodeDom.Compiler;
 using System.IO;
+using Microsoft.CSharp;
 using ReflectorTests.Sample;
 using Xunit;
 
@@ -51,6 +53,30 @@ namespace ReflectorTests
         }
 
         [Fact]
+        public void WritesOneOutlineFilePerPublicTypeInNamespaceFolders()
+        {
+            string output = NewTempPath();
+            string console;
+
+            Assert.Equal(1000, Run(out console, typeof(Shape).Assembly.Location, output));
+
+            string folder = Path.Combine(Path.Combine(output, "ReflectorTests"), "Sample");
+            string shape = File.ReadAllText(Path.Combine(folder, "Shape.cs"));
+            Assert.Contains("namespace ReflectorTests.Sample {", shape);
+            Assert.Contains("public class Shape : IShape\r\n{", shape);
+            Assert.Contains("\tpublic Shape(string name, int sides) {}", shape);
+            Assert.Contains("\tpublic void Scale(double factor) {}", shape);
+            Assert.Contains("\tpublic int Sides;", shape);
+            Assert.Contains("\tpublic double Area { get{} }", shape);
+            Assert.Contains("\tpublic event System.EventHandler Changed;", shape);
+            Assert.Contains("public interface IShape", File.ReadAllText(Path.Combine(folder, "IShape.cs")));
+            Assert.Contains("public class Corner", File.ReadAllText(Path.Combine(folder, "Shape.Corner.cs")));
+            Assert.Contains("public class Box<T> : Shape, IShape", File.ReadAllText(Path.Combine(folder, "Box`1.cs")));
+
+            Directory.Delete(output, true);
+        }
+
+        [Fact]
         public void PrintsUsageWhenAnArgumentIsMissing()
         {
             string console;
@@ -88,6 +114,44 @@ namespace ReflectorTests
 
             File.Delete(file);
             Directory.Delete(output, true);
+        }
+
+        [Fact]
+        public void ReportsTypesThatFailToLoadAndWritesTheRest()
+        {
+            string folder = NewTempPath();
+            Directory.CreateDirectory(folder);
+            string dependency = Path.Combine(folder, "Dependency.dll");
+            string target = Path.Combine(folder, "Target.dll");
+            Compile(dependency, "namespace Dep { public class Base {} }");
+            Compile(target, "namespace T { public class Kept {} public class Lost : Dep.Base {} }", dependency);
+            File.Delete(dependency);
+            string output = Path.Combine(folder, "out");
+            string console;
+
+            Assert.Equal(1000, Run(out console, target, output));
+            Assert.Contains("Error: Some types could not be loaded", console);
+            Assert.True(File.Exists(Path.Combine(Path.Combine(output, "T"), "Kept.cs")));
+            Assert.False(File.Exists(Path.Combine(Path.Combine(output, "T"), "Lost.cs")));
+
+            Directory.Delete(folder, true);
+        }
+
+        static void Compile(string path, string source, params string[] references)
+        {
+            CompilerParameters options = new CompilerParameters(references, path);
+            CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(options, source);
+            Assert.False(results.Errors.HasErrors);
+        }
+
+        [Fact]
+        public void WritesTypeNamesAsKeywordsShortNamesOrFullNames()
+        {
+            Assert.Equal("int", Reflector.CanonicalTypeName(typeof(int), typeof(Shape)));
+            Assert.Equal("string[][]", Reflector.CanonicalTypeName(typeof(string[][]), typeof(Shape)));
+            Assert.Equal("IShape", Reflector.CanonicalTypeName(typeof(IShape), typeof(Shape)));
+            Assert.Equal("System.Text.StringBuilder", Reflector.CanonicalTypeName(typeof(System.Text.StringBuilder), typeof(Shape)));
+            Assert.Equal("ReflectorTests.Sample.Shape.Corner", Reflector.CanonicalTypeName(typeof(Shape.Corner), typeof(string)));
         }
     }
 }
