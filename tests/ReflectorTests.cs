@@ -60,7 +60,7 @@ namespace ReflectorTests
 
             Assert.Equal(1000, Run(out console, typeof(Shape).Assembly.Location, output));
 
-            string folder = Path.Combine(Path.Combine(output, "ReflectorTests"), "Sample");
+            string folder = Path.Combine(output, "ReflectorTests", "Sample");
             string shape = File.ReadAllText(Path.Combine(folder, "Shape.cs"));
             Assert.Contains("namespace ReflectorTests.Sample {", shape);
             Assert.Contains("public class Shape : IShape\r\n{", shape);
@@ -131,8 +131,8 @@ namespace ReflectorTests
 
             Assert.Equal(1000, Run(out console, target, output));
             Assert.Contains("Error: Some types could not be loaded", console);
-            Assert.True(File.Exists(Path.Combine(Path.Combine(output, "T"), "Kept.cs")));
-            Assert.False(File.Exists(Path.Combine(Path.Combine(output, "T"), "Lost.cs")));
+            Assert.True(File.Exists(Path.Combine(output, "T", "Kept.cs")));
+            Assert.False(File.Exists(Path.Combine(output, "T", "Lost.cs")));
 
             Directory.Delete(folder, true);
         }
