@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ReflectorTests.Sample
 {
-    public interface IShape { double Area { get; } }
+    public interface IShape { double Area { get; } void Draw(); }
 
     public class Shape : IShape
     {
@@ -16,6 +16,9 @@ namespace ReflectorTests.Sample
         public double Area { get { return 0; } }
         public event EventHandler Changed { add {} remove {} }
         public void Scale(double factor) {}
+        public void Move(ref int x, out double y) { y = 0; }
+        public void Put<U, V>(U key, V value) {}
+        void IShape.Draw() {}
 
         public class Corner {}
     }
@@ -66,10 +69,14 @@ namespace ReflectorTests
             Assert.Contains("public class Shape : IShape\r\n{", shape);
             Assert.Contains("\tpublic Shape(string name, int sides) {}", shape);
             Assert.Contains("\tpublic void Scale(double factor) {}", shape);
+            Assert.Contains("\tpublic void Move(ref int x, out double y) {}", shape);
+            Assert.Contains("\tpublic void Put<U,V>(U key, V value) {}", shape);
             Assert.Contains("\tpublic int Sides;", shape);
             Assert.Contains("\tpublic double Area { get{} }", shape);
             Assert.Contains("\tpublic event System.EventHandler Changed;", shape);
-            Assert.Contains("public interface IShape", File.ReadAllText(Path.Combine(folder, "IShape.cs")));
+            string ishape = File.ReadAllText(Path.Combine(folder, "IShape.cs"));
+            Assert.Contains("public interface IShape", ishape);
+            Assert.Contains("\tpublic abstract void Draw() {}", ishape);
             Assert.Contains("public class Corner", File.ReadAllText(Path.Combine(folder, "Shape.Corner.cs")));
             Assert.Contains("public class Box<T> : Shape, IShape", File.ReadAllText(Path.Combine(folder, "Box`1.cs")));
 
