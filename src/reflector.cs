@@ -31,11 +31,10 @@ Usage:
 		string targetPath, outputDir;
 		try
 		{
-			// args[1] is used as the output directory and args[0] as the assembly path, even
-			// though the variable names say the opposite. A missing argument throws
-			// IndexOutOfRangeException, which prints the usage text.
-			targetPath = args[1];
-			outputDir = args[0];
+			// args[0] is the assembly path and args[1] the output directory. A missing argument
+			// throws IndexOutOfRangeException, which prints the usage text.
+			outputDir = args[1];
+			targetPath = args[0];
 		}
 		catch
 		{
@@ -46,22 +45,21 @@ Usage:
 		Exception ex;
 		try
 		{
-			// targetPath holds the output directory, so it is created up front. If creation fails,
-			// the tool exits before any assembly is loaded.
-			Directory.CreateDirectory(targetPath);
+			// The output directory is created up front. If creation fails, the tool exits before
+			// any assembly is loaded.
+			Directory.CreateDirectory(outputDir);
 		}
 		catch(Exception e)
 		{
 			ex = e;
-			Console.WriteLine("Could not create directory: " + targetPath + "\r\n" + ex);
+			Console.WriteLine("Could not create directory: " + outputDir + "\r\n" + ex);
             return NETREFL_CREATE_DIR_FAIL;
 		}
 
 		try
 		{
-            // outputDir holds the assembly path. LoadFrom resolves the assembly's dependencies
-            // relative to the assembly's own folder.
-            target = Assembly.LoadFrom(outputDir);
+            // LoadFrom resolves the assembly's dependencies relative to the assembly's own folder.
+            target = Assembly.LoadFrom(targetPath);
 		}
 		catch (System.IO.FileLoadException e)
 		{
@@ -76,7 +74,7 @@ Usage:
 		catch(Exception e)
 		{
 			ex = e;
-            Console.WriteLine("Could not load assembly " + outputDir + "\r\n" + ex);
+            Console.WriteLine("Could not load assembly " + targetPath + "\r\n" + ex);
 			return NETREFL_LOAD_ASSEM_FAIL;
 		}
 
@@ -113,7 +111,7 @@ Usage:
                 if (t != null && (t.IsPublic || t.IsNestedPublic))
                 {
                     Console.Out.Write("\t" + t.FullName + "\r\n");
-                    WriteClass(t, targetPath);
+                    WriteClass(t, outputDir);
                 }
             }
 		}
