@@ -156,8 +156,7 @@ Usage:
 
     /// <summary>
     /// Produces the inheritance clause. A base class other than Object comes first, then every
-    /// interface, including those inherited from the base. The name isClass only tracks whether a
-    /// ':' has been written yet.
+    /// interface, including those inherited from the base.
     /// </summary>
     private static string ReflectParents(Type t)
     {
@@ -165,20 +164,20 @@ Usage:
 
         Type[] interfaces = t.GetInterfaces();
         Type btype = t.BaseType;
-        bool isClass = true;
+        bool first = true;
 
         if ((null != btype) && (typeof(Object) != btype))
         {
             retval = retval + " : " + CanonicalTypeName(btype, t);
-            isClass = false;
+            first = false;
         }
 
         foreach (Type i in interfaces)
         {
-            if (isClass)
+            if (first)
             {
                 retval = retval + " : " + CanonicalTypeName(i, t);
-                isClass = false;
+                first = false;
             }
             else
             {
