@@ -42,7 +42,6 @@ Usage:
 			return NETREFL_LOAD_ASSEM_FAIL;
 		}
 
-		Exception ex;
 		try
 		{
 			// The output directory is created up front. If creation fails, the tool exits before
@@ -51,8 +50,7 @@ Usage:
 		}
 		catch(Exception e)
 		{
-			ex = e;
-			Console.WriteLine("Could not create directory: " + outputDir + "\r\n" + ex);
+			Console.WriteLine("Could not create directory: " + outputDir + "\r\n" + e);
             return NETREFL_CREATE_DIR_FAIL;
 		}
 
@@ -73,8 +71,7 @@ Usage:
 		}
 		catch(Exception e)
 		{
-			ex = e;
-            Console.WriteLine("Could not load assembly " + targetPath + "\r\n" + ex);
+            Console.WriteLine("Could not load assembly " + targetPath + "\r\n" + e);
 			return NETREFL_LOAD_ASSEM_FAIL;
 		}
 
@@ -96,8 +93,7 @@ Usage:
         }
         catch (Exception e)
         {
-            ex = e;
-            Console.WriteLine("Unknown error: " + ex);
+            Console.WriteLine("Unknown error: " + e);
             return NETREFL_UNKNOWN_FAIL;
         }
 
@@ -117,8 +113,7 @@ Usage:
 		}
 		catch (Exception e)
 		{
-			ex = e;
-            Console.WriteLine("Unknown error: " + ex);
+            Console.WriteLine("Unknown error: " + e);
             return NETREFL_UNKNOWN_FAIL;
 		}
 
