@@ -322,7 +322,6 @@ Usage:
     private static string ReflectMethods(Type t)
     {
         string retval = "";
-        int icount = 0;
 
         foreach (MethodInfo m in t.GetMethods())
         {
@@ -340,8 +339,6 @@ Usage:
                 {
                     if (m.IsPublic && (m.MemberType != MemberTypes.Property))
                     {
-                        icount++;
-
                         retval = retval + "\tpublic ";
 
                         if (m.IsAbstract) retval = retval + "abstract ";
